@@ -262,9 +262,9 @@ namespace DT_3383New
                 lblCelsius1.Visibility = Visibility.Collapsed;
             }
 
-            // "Frequency" is only a first guess for main; an AC/DC flag, a temperature flag or a
-            // Cap mode later in this method replaces it.
-            if (meterData.main == Main.FREQ)
+            // "Frequency" is only a first guess for main; an AC/DC flag, a temperature flag or
+            // MODE_RBD later in this method replaces it.
+            if (meterData.main == Main.MODE_Hz)
             {
                 main = "Frequency";
             }
@@ -559,9 +559,8 @@ namespace DT_3383New
             }
 
 
-            // Runs last so that, in capacitance mode, the sub-mode name replaces any main value
-            // set above.
-            if (meterData.main == Main.Cap)
+            // Runs last so that, in MODE_RBD, the sub-mode name replaces any main value set above.
+            if (meterData.main == Main.MODE_RBD)
             {
                 main = meterData.sub.ToString();
             }

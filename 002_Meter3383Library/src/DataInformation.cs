@@ -105,12 +105,12 @@ namespace Meter3383Library
 			// A blank display or one showing "L" has no number, so 100000 is stored as the reading
 			// instead.
 			if (ShowData1 != "" && !ShowData1.Contains("L"))
-				Data1 = float.Parse(data1, new System.Globalization.CultureInfo("zh-CN"));
+				Data1 = float.Parse(ShowData1, new System.Globalization.CultureInfo("zh-CN"));
 			else
 				Data1 = 100000;
 
 			if (ShowData2 != "" && !ShowData2.Contains("L"))
-				Data2 = float.Parse(data2, new System.Globalization.CultureInfo("zh-CN"));
+				Data2 = float.Parse(ShowData2, new System.Globalization.CultureInfo("zh-CN"));
 			else
 				Data2 = 100000;
 

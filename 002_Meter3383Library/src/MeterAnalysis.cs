@@ -59,7 +59,7 @@ namespace Meter3383Library
 					}
 					// The method waits until the terminator byte has arrived. An incomplete frame
 					// stays buffered until the next addByte call.
-					if (dataBuff.Count > iLength + 5)
+					if (dataBuff.Count >= iLength + 5)
 					{
 						// DataInformation reads payload indices 0 to 17, so shorter payloads are
 						// rejected.
@@ -67,7 +67,7 @@ namespace Meter3383Library
 						{
 							byte[] bytesFind = new byte[iLength];
 							dataBuff.CopyTo(4, bytesFind, 0, bytesFind.Length);
-							dataBuff.RemoveRange(0, bytesFind.Length);
+							dataBuff.RemoveRange(0, iLength + 5);
 
 							DataInformation data = new DataInformation(bytesFind);
 
