@@ -1,6 +1,7 @@
 namespace DT_3383New
 {
   using System;
+  using System.Collections.Generic;
   using System.Text.RegularExpressions;
 
   using System.Text;
@@ -614,6 +615,156 @@ namespace DT_3383New
           i++;
         }
       }
+    }
+  }
+
+  /// <summary>
+  /// Cuts the bytes read from the dongle into HCI event packets: 0x04, event code, parameter
+  /// length L, L parameter bytes. ParseData takes every byte it reads out of the queue, so a
+  /// packet that is still short waits in pending for the next EnQueueData.
+  /// </summary>
+  public class CommParser
+  {
+    private Queue<byte> rxQueue = new Queue<byte>();
+    private List<byte> pending = new List<byte>();
+
+    public void EnQueueData(byte[] data)
+    {
+      foreach (byte b in data)
+      {
+        rxQueue.Enqueue(b);
+      }
+    }
+
+    public int GetDataSize()
+    {
+      return rxQueue.Count;
+    }
+
+    public bool ParseData(out byte type, out ushort cmdOpCode, out ushort eventOpCode, out byte length, out byte[] data)
+    {
+      type = 0;
+      cmdOpCode = 0xffff;
+      eventOpCode = 0xffff;
+      length = 0;
+      data = null;
+
+      while (rxQueue.Count > 0)
+      {
+        byte b = rxQueue.Dequeue();
+        // A byte that starts no packet is dropped.
+        if (pending.Count == 0 && b != 0x04)
+          continue;
+
+        pending.Add(b);
+        if (pending.Count >= 3 && pending.Count == 3 + pending[2])
+          break;
+      }
+      if (pending.Count < 3 || pending.Count != 3 + pending[2])
+        return false;
+
+      type = pending[0];
+      cmdOpCode = pending[1];
+      length = pending[2];
+      int start = 3;
+      // A vendor event carries its opcode, low byte first, before the data.
+      if (cmdOpCode == 0xff && length >= 2)
+      {
+        eventOpCode = (ushort)(pending[3] | (pending[4] << 8));
+        start = 5;
+      }
+      data = pending.GetRange(start, pending.Count - start).ToArray();
+      pending.Clear();
+      return true;
+    }
+  }
+
+  /// <summary>
+  /// Reads the fields of an event's data, little-endian unless bigEndian is set. A read past the
+  /// end of data sets overflow and leaves offset where it was.
+  /// </summary>
+  public class DataUtils
+  {
+    public byte Unload8Bits(byte[] data, ref int offset, out bool overflow)
+    {
+      overflow = offset + 1 > data.Length;
+      if (overflow)
+        return 0;
+      return data[offset++];
+    }
+
+    public void Unload8Bits(byte[] data, ref int offset, out byte value, ref bool overflow)
+    {
+      value = Unload8Bits(data, ref offset, out overflow);
+    }
+
+    public ushort Unload16Bits(byte[] data, ref int offset, out bool overflow, bool bigEndian)
+    {
+      overflow = offset + 2 > data.Length;
+      if (overflow)
+        return 0;
+      ushort value = bigEndian ? (ushort)((data[offset] << 8) | data[offset + 1]) : (ushort)(data[offset] | (data[offset + 1] << 8));
+      offset += 2;
+      return value;
+    }
+
+    public void Unload16Bits(byte[] data, ref int offset, out ushort value, out bool overflow, bool bigEndian)
+    {
+      value = Unload16Bits(data, ref offset, out overflow, bigEndian);
+    }
+
+    public void AddHandle(byte[] data, ref int offset, out bool overflow, ref string text)
+    {
+      ushort handle = Unload16Bits(data, ref offset, out overflow, false);
+      if (!overflow)
+        text += string.Format(" Handle\t\t: 0x{0:X4} ({1:D})\n", handle, handle);
+    }
+
+    /// <summary>
+    /// Reads the connection handle and the PDU length of an ATT message; returns the PDU length.
+    /// </summary>
+    public byte UnloadAttMsgHeader(ref byte[] data, ref int offset, ref string text, out bool overflow)
+    {
+      ushort connHandle = Unload16Bits(data, ref offset, out overflow, false);
+      if (overflow)
+        return 0;
+      text += string.Format(" ConnHandle\t: 0x{0:X4} ({1:D})\n", connHandle, connHandle);
+
+      byte pduLength = Unload8Bits(data, ref offset, out overflow);
+      if (overflow)
+        return 0;
+      text += string.Format(" PduLen\t\t: 0x{0:X2} ({1:D})\n", pduLength, pduLength);
+      return pduLength;
+    }
+
+    /// <summary>
+    /// Returns length bytes as two-digit hex joined by ':', such as "41:42".
+    /// </summary>
+    public string UnloadColonData(byte[] data, ref int offset, int length, out bool overflow)
+    {
+      overflow = length < 0 || offset + length > data.Length;
+      if (overflow)
+        return string.Empty;
+      string text = BitConverter.ToString(data, offset, length).Replace('-', ':');
+      offset += length;
+      return text;
+    }
+
+    /// <summary>
+    /// Copies the 6 address bytes, least significant first unless bigEndian is set, into addr
+    /// and returns them most significant first, such as "FF:EE:DD:CC:BB:AA".
+    /// </summary>
+    public string UnloadDeviceAddr(byte[] data, ref byte[] addr, ref int offset, bool bigEndian, out bool overflow)
+    {
+      overflow = offset + 6 > data.Length;
+      if (overflow)
+        return string.Empty;
+      Array.Copy(data, offset, addr, 0, 6);
+      offset += 6;
+      byte[] shown = (byte[])addr.Clone();
+      if (!bigEndian)
+        Array.Reverse(shown);
+      return BitConverter.ToString(shown).Replace('-', ':');
     }
   }
 }

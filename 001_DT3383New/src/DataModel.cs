@@ -17,6 +17,42 @@ namespace DT_3383New
     public byte[] data;
   }
 
+  /* One received packet as Prase hands it on */
+  public class RxTxMgrData
+  {
+    public RxDataIn rxDataIn;
+  }
+
+  /* Address types of a Bluetooth LE device */
+  public enum GAP_AddrType
+  {
+    Public,
+    Static,
+    PrivateNonResolve,
+    PrivateResolve,
+  }
+
+  /// <summary>
+  /// A meter found by a scan. These are properties because the scan list binds them.
+  /// </summary>
+  public class LinkSlave
+  {
+    public byte[] slaveBDA { get; set; }
+    public string addrBDA { get; set; }
+    public string bleName { get; set; }
+    public GAP_AddrType addrType { get; set; }
+  }
+
+  /// <summary>
+  /// An established or terminated link. A struct, so a window that never linked still has one.
+  /// </summary>
+  public struct ConnectInfo
+  {
+    public ushort handle;
+    public byte addrType;
+    public string bDA;
+  }
+
   /* Information for Tx */
   public class TxDataOut
   {
