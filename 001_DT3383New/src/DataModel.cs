@@ -53,6 +53,21 @@ namespace DT_3383New
     public string bDA;
   }
 
+  /// <summary>
+  /// One logged reading. The table binds these properties, and export names the columns by
+  /// their order.
+  /// </summary>
+  public class ListData
+  {
+    public string No { get; set; }
+    public string Fun { get; set; }
+    public string Data1 { get; set; }
+    public string Unit1 { get; set; }
+    public string Data2 { get; set; }
+    public string Unit2 { get; set; }
+    public string Time { get; set; }
+  }
+
   /* Information for Tx */
   public class TxDataOut
   {
