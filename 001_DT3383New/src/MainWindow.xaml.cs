@@ -497,6 +497,8 @@ namespace DT_3383New
 
         //导出
         //启动一个线程，用于导出数据，导出数据量大时，防止UI卡死
+        private Task exportTask;
+
         private void btnReport_Click(object sender, RoutedEventArgs e)
         {
             // FilterIndex is 1-based and follows this order: xlsx, csv, txt.
@@ -504,7 +506,7 @@ namespace DT_3383New
             sf.Filter = "*.xlsx|*.xlsx|*.csv|*.csv|*.txt|*.txt";
             if (sf.ShowDialog() == true)
             {
-                Task.Factory.StartNew(() =>
+                exportTask = Task.Factory.StartNew(() =>
                 {
                     string filename = sf.FileName;
 
@@ -932,7 +934,12 @@ namespace DT_3383New
                 scanWindow.Close();
             }
 
-            // Ends the process at once, whatever other windows or threads are still running.
+            // An export started by the prompt above finishes first; then the process ends at
+            // once, whatever other windows or threads are still running.
+            if (exportTask != null)
+            {
+                exportTask.Wait();
+            }
             Environment.Exit(0);
         }
 
