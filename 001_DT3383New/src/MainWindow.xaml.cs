@@ -594,6 +594,7 @@ namespace DT_3383New
             {
                 case "btnFile"://导出
                 case "menuFile"://导出
+                case "menuSave":
                     btnReport_Click(null, new RoutedEventArgs());
                     break;
                 case "menuExit"://退出
