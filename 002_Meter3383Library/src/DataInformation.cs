@@ -847,12 +847,12 @@ namespace Meter3383Library
 		}
 
 		/// <summary>
-		/// For example, "12345" with position 2 becomes "12.345". A position beyond the string
-		/// length, or the text "0L", is left without a point.
+		/// For example, "12345" with position 2 becomes "12.345". Position 0 (no point bit), a
+		/// position beyond the string length, or the text "0L", is left without a point.
 		/// </summary>
 		private string mainData(string data)
 		{
-			if (((data.Length > 0) && (data.Length >= decimalPointPosition)) && (data != "0L"))
+			if (((data.Length > 0) && (decimalPointPosition > 0) && (data.Length >= decimalPointPosition)) && (data != "0L"))
 			{
 				data = data.Insert(decimalPointPosition, ".");
 			}

@@ -72,6 +72,8 @@ namespace Meter3383Library
 							DataInformation data = new DataInformation(bytesFind);
 
 							if (DataChange != null) { DataChange(data); }
+							// A further frame that arrived in the same call is decoded now.
+							possData();
 						}
 						else
 						{

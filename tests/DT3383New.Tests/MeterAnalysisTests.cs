@@ -95,6 +95,7 @@ namespace DT3383New.Tests
             analysis.addByte(Frame(second));
 
             Assert.Equal(new[] { "1.2345", "6.2345" }, frames.Select(f => f.ShowData1));
+            Assert.Equal(2, Feed(frame.Concat(Frame(second)).ToArray()).Count);
         }
 
         [Fact]
@@ -107,6 +108,9 @@ namespace DT3383New.Tests
 
             Assert.Equal("123.45", data.ShowData1);
             Assert.Equal(123.45f, data.Data1);
+
+            payload[5] = 0x00;
+            Assert.Equal("12345", Decode(payload).ShowData1);
         }
 
         [Fact]
