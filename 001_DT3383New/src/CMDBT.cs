@@ -332,16 +332,18 @@ namespace DT_3383New
                     foundSlave.slaveBDA = peerBDA;
                     foundSlave.addrBDA = "";
                     foundSlave.addrType = (GAP_AddrType)devAddrType;
-                    offset = 0;
-                    foundSlave.addrBDA = dataUtils.UnloadDeviceAddr(foundSlave.slaveBDA, ref peerBDA, ref offset, false, out overflow);
+                    // The address is rendered with its own offset, so the next device is read
+                    // from where this one ends.
+                    int addrOffset = 0;
+                    foundSlave.addrBDA = dataUtils.UnloadDeviceAddr(foundSlave.slaveBDA, ref peerBDA, ref addrOffset, false, out overflow);
                   }
+                }
 
-                  // This fires only when at least one device was listed and all were read without
-                  // overflow. A zero count raises nothing.
-                  if (!overflow && OnBleScanCancelNotify != null)
-                  {
-                    OnBleScanCancelNotify();
-                  }
+                // This fires when every listed device was read without overflow, and also when
+                // none was listed.
+                if (!overflow && OnBleScanCancelNotify != null)
+                {
+                  OnBleScanCancelNotify();
                 }
                 break;
 

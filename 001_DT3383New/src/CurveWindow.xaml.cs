@@ -44,7 +44,10 @@ namespace DT_3383New
 
             // The clone keeps the main chart's size, so it is resized to the host's current actual
             // size.
-            zedControl1.GraphPane.ReSize(zedControl1.CreateGraphics(), new System.Drawing.RectangleF(0, 0, (float)wfiHost.ActualWidth, (float)wfiHost.ActualHeight));
+            using (System.Drawing.Graphics graphics = zedControl1.CreateGraphics())
+            {
+                zedControl1.GraphPane.ReSize(graphics, new System.Drawing.RectangleF(0, 0, (float)wfiHost.ActualWidth, (float)wfiHost.ActualHeight));
+            }
             zedControl1.AxisChange();
             zedControl1.Refresh();
         }

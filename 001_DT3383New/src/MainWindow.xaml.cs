@@ -225,8 +225,7 @@ namespace DT_3383New
 
                             // OL and 0L overload text maps to the sentinel so the clamp below
                             // catches it. Any other text is parsed with the zh-CN culture; text
-                            // that will not parse throws, and the catch drops the chart point but
-                            // keeps the row already added.
+                            // that will not parse becomes NaN and gets a gap point below.
                             float cint = 0;
                             switch (data.Data1)
                             {
@@ -235,7 +234,8 @@ namespace DT_3383New
                                     cint = 2147483642;
                                     break;
                                 default:
-                                    cint = float.Parse(data.Data1, new CultureInfo("zh-CN"));
+                                    if (!float.TryParse(data.Data1, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo("zh-CN"), out cint))
+                                        cint = float.NaN;
                                     break;
                             }
 
@@ -244,6 +244,13 @@ namespace DT_3383New
                             // the tooltip lookup depends on this pairing.
                             double xppp = zedControl1.GraphPane.CurveList[0].Points.Count;
                             bool isDraw = true;
+
+                            // A reading that is no number keeps its place on the curve as a gap.
+                            if (float.IsNaN(cint))
+                            {
+                                zedControl1.GraphPane.CurveList[0].AddPoint(xppp, PointPair.Missing);
+                                isDraw = false;
+                            }
 
                             // Readings at or beyond ±2147483642 are pinned to int.MaxValue or
                             // int.MinValue and leave the Y axis alone, so one overload does not
@@ -506,27 +513,31 @@ namespace DT_3383New
             sf.Filter = "*.xlsx|*.xlsx|*.csv|*.csv|*.txt|*.txt";
             if (sf.ShowDialog() == true)
             {
+                string filename = sf.FileName;
+
+                ModelHandler<ListData> NpoiHandler = new ModelHandler<ListData>();
+
+                // The table and the texts are taken here, on the UI thread that owns the window's
+                // resources and adds the sampled rows; rows sampled during the export are not
+                // written.
+                DataTable data = NpoiHandler.
+                    FillDataTable(ObsCollect.ToList());
+
+                // Columns get the localized header texts. openFile checks only the count of 7,
+                // so logs saved in either language reopen.
+                data.Columns[0].ColumnName = this.FindResource("gridHeader1").ToString();
+                data.Columns[1].ColumnName = this.FindResource("gridHeader2").ToString();
+                data.Columns[2].ColumnName = this.FindResource("gridHeader3").ToString();
+                data.Columns[3].ColumnName = this.FindResource("gridHeader4").ToString();
+                data.Columns[4].ColumnName = this.FindResource("gridHeader5").ToString();
+                data.Columns[5].ColumnName = this.FindResource("gridHeader6").ToString();
+                data.Columns[6].ColumnName = this.FindResource("gridHeader7").ToString();
+
+                string msgDone = this.FindResource("msgExport") as string;
+                string msgFailed = this.FindResource("msgExport2") as string;
+
                 exportTask = Task.Factory.StartNew(() =>
                 {
-                    string filename = sf.FileName;
-
-                    ModelHandler<ListData> NpoiHandler = new ModelHandler<ListData>();
-
-                    // ToList takes the rows present when the task starts; rows sampled during the
-                    // export are not written.
-                    DataTable data = NpoiHandler.
-                        FillDataTable(ObsCollect.ToList());
-
-                    // Columns get the localized header texts. openFile checks only the count of 7,
-                    // so logs saved in either language reopen.
-                    data.Columns[0].ColumnName = this.FindResource("gridHeader1").ToString();
-                    data.Columns[1].ColumnName = this.FindResource("gridHeader2").ToString();
-                    data.Columns[2].ColumnName = this.FindResource("gridHeader3").ToString();
-                    data.Columns[3].ColumnName = this.FindResource("gridHeader4").ToString();
-                    data.Columns[4].ColumnName = this.FindResource("gridHeader5").ToString();
-                    data.Columns[5].ColumnName = this.FindResource("gridHeader6").ToString();
-                    data.Columns[6].ColumnName = this.FindResource("gridHeader7").ToString();
-
                     bool o_rst = false;
 
                     switch (sf.FilterIndex)
@@ -556,13 +567,11 @@ namespace DT_3383New
                   
                     if (o_rst == true)
                     {
-                        string msg = this.FindResource("msgExport") as string;
-                        System.Windows.MessageBox.Show(msg, "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                        System.Windows.MessageBox.Show(msgDone, "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     }
                     else
                     {
-                        string msg = this.FindResource("msgExport2") as string;
-                        System.Windows.MessageBox.Show(msg, "", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        System.Windows.MessageBox.Show(msgFailed, "", MessageBoxButton.OK, MessageBoxImage.Hand);
                     }
                 });
             }
@@ -776,14 +785,21 @@ namespace DT_3383New
                                             cint = 2147483642;
                                             break;
                                         default:
-                                            cint = float.Parse(item.Data1, new CultureInfo("zh-CN"));
+                                            if (!float.TryParse(item.Data1, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo("zh-CN"), out cint))
+                                                cint = float.NaN;
                                             break;
                                     }
 
-                                    // Same conversion, clamping and axis widening as the sampling
-                                    // handler; change both together.
+                                    // Same conversion, gap, clamping and axis widening as the
+                                    // sampling handler; change both together.
                                     double xppp = zedControl1.GraphPane.CurveList[0].Points.Count;
                                     bool isDraw = true;
+
+                                    if (float.IsNaN(cint))
+                                    {
+                                        zedControl1.GraphPane.CurveList[0].AddPoint(xppp, PointPair.Missing);
+                                        isDraw = false;
+                                    }
 
                                     if (cint >= 2147483642)
                                     {
@@ -1261,7 +1277,7 @@ namespace DT_3383New
             { }
         }
         /// <summary>
-        /// Appends matching ports to the combo box; usbRemove empties it.
+        /// Appends matching ports that are not listed yet to the combo box; usbRemove empties it.
         /// </summary>
         private void usbInsert()
         {
@@ -1273,7 +1289,8 @@ namespace DT_3383New
                 //获取有多少个COM口
                 foreach (string sCOM in SPortNames)
                 {
-                    if (spCOM.Contains(sCOM))
+                    // One plug can queue several calls, so a port already listed is not added again.
+                    if (spCOM.Contains(sCOM) && !cbo_COM.Items.Contains(sCOM))
                         cbo_COM.Items.Add(sCOM);
                 }
                 if (cbo_COM.Items.Count > 0)

@@ -98,8 +98,9 @@ namespace DT3383New.Tests
         public void DiscoveryDoneStopsTheScan()
         {
             Receive(VendorEvent(0x0601, new byte[] { 0x00, 0x01, 0x00, 0x00 }, Address));
+            Receive(VendorEvent(0x0601, new byte[] { 0x00, 0x00 }));
 
-            Assert.Equal(1, scanDone);
+            Assert.Equal(2, scanDone);
         }
 
         [Fact]
