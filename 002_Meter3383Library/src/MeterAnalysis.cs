@@ -72,16 +72,15 @@ namespace Meter3383Library
 							DataInformation data = new DataInformation(bytesFind);
 
 							if (DataChange != null) { DataChange(data); }
-							// A further frame that arrived in the same call is decoded now.
-							possData();
 						}
 						else
 						{
-							// A bad frame is discarded whole, and the rest of the buffer is
-							// scanned again.
+							// A bad frame is discarded whole.
 							dataBuff.RemoveRange(0, iLength + 5);
-							possData();
 						}
+						// The rest of the buffer is scanned again, so every frame that arrived in
+						// the same call is decoded now.
+						possData();
 					}
 				}
 			}
