@@ -226,60 +226,60 @@ namespace DT_3383New
                             // OL and 0L overload text maps to the sentinel so the clamp below
                             // catches it. Any other text is parsed with the zh-CN culture; text
                             // that will not parse becomes NaN and gets a gap point below.
-                            float cint = 0;
+                            float reading = 0;
                             switch (data.Data1)
                             {
                                 case "0L":
                                 case "OL":
-                                    cint = 2147483642;
+                                    reading = 2147483642;
                                     break;
                                 default:
-                                    if (!float.TryParse(data.Data1, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo("zh-CN"), out cint))
-                                        cint = float.NaN;
+                                    if (!float.TryParse(data.Data1, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo("zh-CN"), out reading))
+                                        reading = float.NaN;
                                     break;
                             }
 
                             // X is the point's index on the curve, and the curve is cleared
                             // together with ObsCollect, so point X always belongs to row No X + 1;
                             // the tooltip lookup depends on this pairing.
-                            double xppp = zedControl1.GraphPane.CurveList[0].Points.Count;
+                            double pointX = zedControl1.GraphPane.CurveList[0].Points.Count;
                             bool isDraw = true;
 
                             // A reading that is no number keeps its place on the curve as a gap.
-                            if (float.IsNaN(cint))
+                            if (float.IsNaN(reading))
                             {
-                                zedControl1.GraphPane.CurveList[0].AddPoint(xppp, PointPair.Missing);
+                                zedControl1.GraphPane.CurveList[0].AddPoint(pointX, PointPair.Missing);
                                 isDraw = false;
                             }
 
                             // Readings at or beyond ±2147483642 are pinned to int.MaxValue or
                             // int.MinValue and leave the Y axis alone, so one overload does not
                             // squash the rest of the trace.
-                            if (cint >= 2147483642)
+                            if (reading >= 2147483642)
                             {
-                                zedControl1.GraphPane.CurveList[0].AddPoint(xppp, +2147483647);
+                                zedControl1.GraphPane.CurveList[0].AddPoint(pointX, int.MaxValue);
                                 isDraw = false;
                             }
-                            if (cint <= -2147483642)
+                            if (reading <= -2147483642)
                             {
-                                zedControl1.GraphPane.CurveList[0].AddPoint(xppp, -2147483648);
+                                zedControl1.GraphPane.CurveList[0].AddPoint(pointX, int.MinValue);
                                 isDraw = false;
                             }
                             if (isDraw)
                             {
-                                zedControl1.GraphPane.CurveList[0].AddPoint(xppp, cint);
+                                zedControl1.GraphPane.CurveList[0].AddPoint(pointX, reading);
 
                                 // Each new extreme widens the axis 10% past the reading. With the
                                 // starting range of -1..1, a reading of 5 gives Max 5.5 and a
                                 // reading of -3 gives Min -3.3. Max never drops below 1 and Min
                                 // never rises above -1, so scaling by 1.1 always moves outward.
-                                double dymax = Math.Max(zedControl1.GraphPane.YAxis.Scale.Max, cint);
+                                double dymax = Math.Max(zedControl1.GraphPane.YAxis.Scale.Max, reading);
                                 if (dymax != zedControl1.GraphPane.YAxis.Scale.Max)
                                 {
                                     zedControl1.GraphPane.YAxis.Scale.Max = dymax * 1.1;
                                 }
 
-                                double dymin = Math.Min(zedControl1.GraphPane.YAxis.Scale.Min, cint);
+                                double dymin = Math.Min(zedControl1.GraphPane.YAxis.Scale.Min, reading);
                                 if (dymin != zedControl1.GraphPane.YAxis.Scale.Min)
                                 {
                                     zedControl1.GraphPane.YAxis.Scale.Min = dymin * 1.1;
@@ -315,7 +315,7 @@ namespace DT_3383New
         /// Dispatches on the item's Index, which must match the order the items are added in
         /// ZedGraphInit.
         /// </summary>
-        private void saveImg(object sender, EventArgs e)
+        private void chartMenu_Click(object sender, EventArgs e)
         {
 
             System.Windows.Forms.MenuItem mitem = sender as System.Windows.Forms.MenuItem;
@@ -339,7 +339,7 @@ namespace DT_3383New
         }
 
         //根据语言重命名
-        private void a_Popup(object sender, EventArgs e)
+        private void chartMenu_Popup(object sender, EventArgs e)
         {
             System.Windows.Forms.ContextMenu cm = sender as System.Windows.Forms.ContextMenu;
             cm.MenuItems[0].Text = this.FindResource("menuCopy") as string;
@@ -363,12 +363,12 @@ namespace DT_3383New
             ctm.MenuItems.Add("Copy");
             ctm.MenuItems.Add("SaveAs");
             ctm.MenuItems.Add("RestoreScale");
-            ctm.Popup += new EventHandler(a_Popup);//重命名
+            ctm.Popup += new EventHandler(chartMenu_Popup);//重命名
 
             //程序事件绑定（鼠标右键）
-            ctm.MenuItems[0].Click += new EventHandler(saveImg);
-            ctm.MenuItems[1].Click += new EventHandler(saveImg);
-            ctm.MenuItems[2].Click += new EventHandler(saveImg);
+            ctm.MenuItems[0].Click += new EventHandler(chartMenu_Click);
+            ctm.MenuItems[1].Click += new EventHandler(chartMenu_Click);
+            ctm.MenuItems[2].Click += new EventHandler(chartMenu_Click);
 
             //WinForm事件绑定（鼠标右键）
 
@@ -416,8 +416,8 @@ namespace DT_3383New
 
             LineItem myCurve2 = zedGraphControl.GraphPane.AddCurve("V", list2, System.Drawing.Color.SpringGreen, ZedGraph.SymbolType.None);
             myCurve1.Tag = 2;
-            LineItem myCurve7 = zedGraphControl.GraphPane.AddCurve("V", newList, System.Drawing.Color.Blue, ZedGraph.SymbolType.None);
-            myCurve7.Tag = 3;
+            LineItem myCurve3 = zedGraphControl.GraphPane.AddCurve("V", newList, System.Drawing.Color.Blue, ZedGraph.SymbolType.None);
+            myCurve3.Tag = 3;
 
             zedGraphControl.GraphPane.CurveList[0].Label.IsVisible = true;
             zedGraphControl.GraphPane.CurveList[1].Label.IsVisible = false;
@@ -620,20 +620,18 @@ namespace DT_3383New
                     }
                     break;
                 case "menuAbout"://关于
-                    AboutWindow win2 = new AboutWindow();
-                    win2.Owner = this;
-                    win2.ShowDialog();
+                    AboutWindow aboutWindow = new AboutWindow();
+                    aboutWindow.Owner = this;
+                    aboutWindow.ShowDialog();
                     break;
                 case "menuZh":
-                    xmlConfig print = new xmlConfig();
-                    print.WriteConfig("Language", "zh-CN");
+                    new xmlConfig().WriteConfig("Language", "zh-CN");
                     App.UpdateCulture("zh-CN");
                     menuZh.IsChecked = true;
                     menuEn.IsChecked = false;
                     break;
                 case "menuEn":
-                    xmlConfig print2 = new xmlConfig();
-                    print2.WriteConfig("Language", "en-US");
+                    new xmlConfig().WriteConfig("Language", "en-US");
                     App.UpdateCulture("en-US");
                     menuZh.IsChecked = false;
                     menuEn.IsChecked = true;
@@ -702,10 +700,10 @@ namespace DT_3383New
                 // context menu.
                 case "btnZoom":
 
-                    CurveWindow win3 = new CurveWindow(this);
-                    win3.Owner = this;
-                    ZedGraphInit(win3.zedControl1);
-                    win3.ShowDialog();
+                    CurveWindow curveWindow = new CurveWindow(this);
+                    curveWindow.Owner = this;
+                    ZedGraphInit(curveWindow.zedControl1);
+                    curveWindow.ShowDialog();
                     break;
                 default:
                     break;
@@ -777,51 +775,51 @@ namespace DT_3383New
 
                                 foreach (var item in ObsCollect)
                                 {
-                                    float cint = 0;
+                                    float reading = 0;
                                     switch (item.Data1)
                                     {
                                         case "0L":
                                         case "OL":
-                                            cint = 2147483642;
+                                            reading = 2147483642;
                                             break;
                                         default:
-                                            if (!float.TryParse(item.Data1, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo("zh-CN"), out cint))
-                                                cint = float.NaN;
+                                            if (!float.TryParse(item.Data1, NumberStyles.Float | NumberStyles.AllowThousands, new CultureInfo("zh-CN"), out reading))
+                                                reading = float.NaN;
                                             break;
                                     }
 
                                     // Same conversion, gap, clamping and axis widening as the
                                     // sampling handler; change both together.
-                                    double xppp = zedControl1.GraphPane.CurveList[0].Points.Count;
+                                    double pointX = zedControl1.GraphPane.CurveList[0].Points.Count;
                                     bool isDraw = true;
 
-                                    if (float.IsNaN(cint))
+                                    if (float.IsNaN(reading))
                                     {
-                                        zedControl1.GraphPane.CurveList[0].AddPoint(xppp, PointPair.Missing);
+                                        zedControl1.GraphPane.CurveList[0].AddPoint(pointX, PointPair.Missing);
                                         isDraw = false;
                                     }
 
-                                    if (cint >= 2147483642)
+                                    if (reading >= 2147483642)
                                     {
-                                        zedControl1.GraphPane.CurveList[0].AddPoint(xppp, +2147483647);
+                                        zedControl1.GraphPane.CurveList[0].AddPoint(pointX, int.MaxValue);
                                         isDraw = false;
                                     }
-                                    if (cint <= -2147483642)
+                                    if (reading <= -2147483642)
                                     {
-                                        zedControl1.GraphPane.CurveList[0].AddPoint(xppp, -2147483648);
+                                        zedControl1.GraphPane.CurveList[0].AddPoint(pointX, int.MinValue);
                                         isDraw = false;
                                     }
                                     if (isDraw)
                                     {
-                                        zedControl1.GraphPane.CurveList[0].AddPoint(xppp, cint);
+                                        zedControl1.GraphPane.CurveList[0].AddPoint(pointX, reading);
 
-                                        double dymax = Math.Max(zedControl1.GraphPane.YAxis.Scale.Max, cint);
+                                        double dymax = Math.Max(zedControl1.GraphPane.YAxis.Scale.Max, reading);
                                         if (dymax != zedControl1.GraphPane.YAxis.Scale.Max)
                                         {
                                             zedControl1.GraphPane.YAxis.Scale.Max = dymax * 1.1;
                                         }
 
-                                        double dymin = Math.Min(zedControl1.GraphPane.YAxis.Scale.Min, cint);
+                                        double dymin = Math.Min(zedControl1.GraphPane.YAxis.Scale.Min, reading);
                                         if (dymin != zedControl1.GraphPane.YAxis.Scale.Min)
                                         {
                                             zedControl1.GraphPane.YAxis.Scale.Min = dymin * 1.1;
@@ -992,7 +990,6 @@ namespace DT_3383New
                 comMgr.CurrentTransmissionType = ComManager.TransmissionType.Hex;
                 ReceiveDataInd = new ComManager.FP_ReceiveDataInd(RxDataHandler);
 
-                comMgr.DisplayMsgCallback = new DisplayMsgDelegate(DisplayMsg);
                 comMgr.DisplayMsgCallback = new DisplayMsgDelegate(DisplayMsg);
 
                 if (comMgr.OpenPort() == true)
