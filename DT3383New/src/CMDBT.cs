@@ -34,9 +34,7 @@ namespace DT_3383New
 
       // The handle goes low byte first. Convert.ToString gives lowercase hex, so handle 0x002A
       // yields "01 92 FD 06 2a 00 15 00 01 00".
-      string str = string.Format("01 92 FD 06 {0} {1} 15 00 01 00", handle_lowStr, handle_hiStr);
-
-      return str;
+      return string.Format("01 92 FD 06 {0} {1} 15 00 01 00", handle_lowStr, handle_hiStr);
     }
 
     public static string BTInit =
@@ -263,10 +261,6 @@ namespace DT_3383New
           break;
 
         case 0xff:
-          // Bits 7 to 9 of the event opcode; for example 0x051B & 0x0380 = 0x0100, which shifted
-          // right by 7 gives 2.
-          ushort moduleID = (ushort)(eventOpcode & 0x0380);
-          moduleID >>= 7;
           // The first byte of every 0xff event is the status; only 0 lets the connect and
           // disconnect callbacks fire.
           byte status = dataUtils.Unload8Bits(bytes, ref offset, out overflow);
@@ -275,9 +269,8 @@ namespace DT_3383New
             switch (eventOpcode)
             {
               case 0x051B: // ATT ATT_HANDLE_VALUE_NOTI
-                byte P;
-                P = dataUtils.UnloadAttMsgHeader(ref bytes, ref offset, ref text, out overflow);
-                if (P == 0 || overflow)
+                byte pduLength = dataUtils.UnloadAttMsgHeader(ref bytes, ref offset, ref text, out overflow);
+                if (pduLength == 0 || overflow)
                   break;
 
                 dataUtils.AddHandle(bytes, ref offset, out overflow, ref text);
@@ -479,7 +472,7 @@ namespace DT_3383New
                 /* Add for DataLength*/
                 if (dataLength != 0)
                 {
-                  string tStr = dataUtils.UnloadColonData(bytes, ref offset, (int)dataLength, out overflow);
+                  string tStr = dataUtils.UnloadColonData(bytes, ref offset, dataLength, out overflow);
                   text += string.Format(" Data\t\t: {0:S}\n", tStr);
                   if (!overflow)
                   {
@@ -491,7 +484,7 @@ namespace DT_3383New
                       {
                         // The name must be one or more letters, digits, hyphens or whitespace. An
                         // empty name or any other character means the device is not reported.
-                        System.Text.RegularExpressions.Regex reg = new Regex(@"^[A-Za-z0-9-\s ]+$");
+                        Regex reg = new Regex(@"^[A-Za-z0-9-\s ]+$");
                         // tStr holds colon-separated hex bytes. Parts from index 9 onward become
                         // the name, one character each; for example parts "41" and "42" give "AB".
                         string[] lp = tStr.Split(':');
@@ -500,8 +493,7 @@ namespace DT_3383New
                           StringBuilder sb = new StringBuilder();
                           for (int i = 9; i < lp.Length; i++)
                           {
-                            string tmpstr = Common.Chr(Convert.ToInt32(lp[i], 16));
-                            sb.Append(tmpstr);
+                            sb.Append(Common.Chr(Convert.ToInt32(lp[i], 16)));
                           }
                           if (reg.IsMatch(sb.ToString()))
                           {
@@ -583,7 +575,7 @@ namespace DT_3383New
                     // nvData is read only for opcode 0xFE81 with a nonzero data length.
                     if (statusDataLength != 0)
                     {
-                      text += string.Format(" nvData\t\t: {0:S}\n", dataUtils.UnloadColonData(bytes, ref offset, (int)statusDataLength, out overflow));
+                      text += string.Format(" nvData\t\t: {0:S}\n", dataUtils.UnloadColonData(bytes, ref offset, statusDataLength, out overflow));
                     }
                     break;
 

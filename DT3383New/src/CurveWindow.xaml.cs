@@ -28,10 +28,6 @@ namespace DT_3383New
             updateUITimer.Start();
 
             mainWindow = window;
-
-            // The timer is already running after the earlier Start; this second call leaves it
-            // running.
-            updateUITimer.Start();
         }
 
         private void UpdateUITimer_Tick(object sender, EventArgs e)

@@ -33,7 +33,7 @@ namespace Meter3383Library
 		{
 			if (dataBuff.Count > 0)
 			{
-				int iIndex = dataBuff.FindIndex(o => o == (byte)0xD5);
+				int iIndex = dataBuff.FindIndex(o => o == 0xD5);
 				if (iIndex == -1)
 				{
 					dataBuff.Clear();
